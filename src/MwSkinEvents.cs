@@ -278,6 +278,13 @@ public static class MwSkinEvents
                 voice.TryPlayRandomUniqueSoundServer(jump, body, globalProbability: 0.07f);
             }
         };
+        eventSub.GetItem += (body, itemIndex) =>
+        {
+            if (body && body.TryGetComponent<VoiceController>(out var voice))
+            {
+                voice.TryPlayRandomUniqueSoundServer(getItem, body);
+            }
+        };
         eventSub.Heal += HeavyHealLine;
 
         eventSub.ShrineSuccess += ShrineSuccessTrack;
