@@ -89,7 +89,6 @@ namespace MwSkinAdditions
     public class VoiceArray
     {
         public VoiceInfo[] voiceLines;
-        internal VoiceInfo previous;
         public VoiceArray(params VoiceInfo[] voiceLines) { this.voiceLines = voiceLines; }
     }
 
@@ -218,12 +217,13 @@ namespace MwSkinAdditions
     public class VoiceController : MonoBehaviour
     {
         private readonly Dictionary<VoiceGroup, float> lastPlayed = new Dictionary<VoiceGroup, float>();
+        private readonly Dictionary<VoiceArray, VoiceInfo> previous = new Dictionary<VoiceArray, VoiceInfo>();
         private float busyUntil = float.NegativeInfinity;
         internal VoiceGroup[] groups;
 
         public bool TryPlayRandomSoundServer(VoiceArray array, GameObject source, float globalProbability = 1f) => TryPlay(array, source, globalProbability, false);
 
-        // Never picks the array's previous line again.
+        // Never picks the line this controller last played from the array again.
         public bool TryPlayRandomUniqueSoundServer(VoiceArray array, GameObject source, float globalProbability = 1f) => TryPlay(array, source, globalProbability, true);
 
         public static void PlaySound(VoiceInfo line, GameObject source) => AkSoundEngine.PostEvent(line.soundString, source);
@@ -232,11 +232,11 @@ namespace MwSkinAdditions
         {
             if (MwUtils.random.NextDouble() >= probability) return false;
             var group = groups.FirstOrDefault(g => g.arrays.Contains(array));
-            if (group != null && lastPlayed.TryGetValue(group, out var last) && !group.Ready(Time.time - last)) return false;
+            if (group != null && lastPlayed.TryGetValue(group, out var played) && !group.Ready(Time.time - played)) return false;
             if (Time.time < busyUntil) return false;
-            var lines = unique && array.voiceLines.Length > 1 ? array.voiceLines.Where(l => l != array.previous).ToArray() : array.voiceLines;
-            var line = (VoiceInfo)MwUtils.RandomChoice(lines);
-            array.previous = line;
+            previous.TryGetValue(array, out var last);
+            var lines = unique && array.voiceLines.Length > 1 ? array.voiceLines.Where(l => l != last).ToArray() : array.voiceLines;
+            var line = previous[array] = (VoiceInfo)MwUtils.RandomChoice(lines);
             if (group != null) lastPlayed[group] = Time.time;
             busyUntil = Time.time + line.approxDuration + 0.5f;
             PlaySound(line, source);
