@@ -30,7 +30,7 @@ public static class Game
     public static void Start(string[] without)
     {
         Body = BuildBody(without);
-        AddComponentAndRunFrame();
+        LoadPlugin();
         if (!without.Contains("Enforcer2Body")) BodyCatalog.RegisterBody(Body);
         BodyCatalog.availability.MakeAvailable();
         Language = new Language();
@@ -38,7 +38,7 @@ public static class Game
         RoR2Application.onLoadFinished?.Invoke();
     }
 
-    private static void AddComponentAndRunFrame()
+    private static void LoadPlugin()
     {
         new GameObject("BepInEx_Manager").AddComponent<HoshinoEnforcerPlugin>();
         Frame.Run(0.02f);
@@ -145,7 +145,7 @@ public static class Program
         PrintRoot(display);
         Frames(display, 3f);
         display.GetComponent<ModelSkinController>().ApplySkin(1);
-        Console.WriteLine("Selected again at once: no line while the last one plays");
+        Console.WriteLine("Selected again at once (no line while the last one plays)");
 
         Console.WriteLine("-- A run: Enforcer2Body wears the skin");
         var model = Game.Model(Game.Body);

@@ -266,8 +266,8 @@ namespace MwSkinAdditions
     {
         private static readonly List<EventSub> subs = new List<EventSub>();
         private static readonly List<SkinWearer> wearers = new List<SkinWearer>();
-        public readonly SkinDef skinDef;
-        public readonly EventSubOptions options;
+        private readonly SkinDef skinDef;
+        private readonly EventSubOptions options;
         public Action<GameObject, DamageReport> TakeDamage;
         public Action<GameObject, float> Heal;
         public Action<GameObject, ItemIndex> GetItem;
