@@ -26,8 +26,7 @@ namespace MonoMod.RuntimeDetour
         // args start with the instance; the last hook applied runs first.
         public static object Run(MethodBase method, Func<object[], object> body, params object[] args)
         {
-            applied.TryGetValue(method, out var hooks);
-            return Call(hooks ?? new List<Delegate>(), hooks?.Count - 1 ?? -1, body, args);
+            return applied.TryGetValue(method, out var hooks) ? Call(hooks, hooks.Count - 1, body, args) : body(args);
         }
 
         private static object Call(List<Delegate> hooks, int i, Func<object[], object> body, object[] args)

@@ -120,9 +120,6 @@ namespace UnityEngine
             }
         }
 
-        public int childCount => children.Count;
-        public Transform GetChild(int index) => children[index];
-
         // Finds a descendant by a '/' separated path of child names.
         public Transform Find(string path) => path.Split('/').Aggregate(this, (t, part) => t?.children.FirstOrDefault(c => c.name == part));
     }
@@ -157,7 +154,6 @@ namespace UnityEngine
     public class Mesh : Object
     {
         public string[] blendShapeNames = new string[0];
-        public int blendShapeCount => blendShapeNames.Length;
         public int GetBlendShapeIndex(string blendShapeName) => Array.IndexOf(blendShapeNames, blendShapeName);
     }
 
