@@ -577,11 +577,11 @@ namespace HoshinoEnforcer
 			{
 				// ElementException comes from the Throw* helpers and carries the element position
 				// inside the field. Any other inner exception is logged without an index.
-				if (ex.InnerException is ElementException indexOutOfRangeEx)
+				if (ex.InnerException is ElementException elementException)
 				{
 					InstanceLogger.LogWarning($"Failed to add \"{skinName}\" skin to \"{bodyName}\"");
-					InstanceLogger.LogWarning($"Field causing issue: {ex.Message}, element: {indexOutOfRangeEx.Index}");
-					InstanceLogger.LogWarning(indexOutOfRangeEx.Message);
+					InstanceLogger.LogWarning($"Field causing issue: {ex.Message}, element: {elementException.Index}");
+					InstanceLogger.LogWarning(elementException.Message);
 					InstanceLogger.LogError(ex.InnerException);
 				}
 				else
