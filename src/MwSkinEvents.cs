@@ -107,8 +107,6 @@ public static class MwSkinEvents
     {
         UpdateIDRS(skinAddedArgs.skinDef);
 
-        var skinDef = skinAddedArgs.skinDef;
-
         // EventSub
         var options = new EventSubOptions
         {
@@ -162,7 +160,7 @@ public static class MwSkinEvents
         };
         options.voiceGroups = voiceGroups;
 
-        var eventSub = new EventSub(skinDef, options);
+        var eventSub = new EventSub(skinAddedArgs.skinDef, options);
         eventSub.TakeDamage += ExpressionOnHit;
         eventSub.ShrineFailure += ExpressionOnShrineFailure;
         eventSub.LevelUp += ExpressionOnHoldoutOnLevelOnMithrix;
