@@ -7,8 +7,8 @@ using UnityEngine;
 using UnityEngine.AddressableAssets;
 using Xunit;
 
-// One test for each job in shared/JOBS.md, through the plug-in started as the example starts it.
-public class JobTests
+// One test for each thing the plug-in does, through the plug-in started as the example starts it.
+public class PluginTests
 {
     private static SkinnedMeshRenderer Geo(GameObject model) => model.transform.Find("Enforcer_geo").GetComponent<SkinnedMeshRenderer>();
 
