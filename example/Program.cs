@@ -143,9 +143,9 @@ public static class Program
         var display = Game.Copy(withBody: false);
         display.GetComponent<ModelSkinController>().ApplySkin(1);
         PrintRoot(display);
-        Frames(display, 3f);
         display.GetComponent<ModelSkinController>().ApplySkin(1);
         Console.WriteLine("Selected again at once (no line while the last one plays)");
+        Frames(display, 3f);
 
         Console.WriteLine("-- A run: Enforcer2Body wears the skin");
         var model = Game.Model(Game.Body);
