@@ -170,7 +170,7 @@ public class EventTests
     {
         Assert.NotNull(World.Hoshino);
         Frame.Run(10f);
-        var display = Game.Copy(withBody: false);
+        var display = World.Copy(withBody: false);
         var skins = display.GetComponent<ModelSkinController>();
         var line = World.Posted(display, () => skins.ApplySkin(1)).Single();
         Frame.Run(MwSkinEvents.skinSelect.voiceLines.Single(l => l.soundString == line).approxDuration + 0.4f);

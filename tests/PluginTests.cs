@@ -70,7 +70,7 @@ public class PluginTests
     [Fact]
     public void Accessories_come_with_the_skin_once_and_go_with_another_skin()
     {
-        var model = Game.Copy(withBody: true);
+        var model = World.Copy(withBody: true);
         var before = Geo(model).bones;
         var skins = model.GetComponent<ModelSkinController>();
         skins.ApplySkin(1);
@@ -96,7 +96,7 @@ public class PluginTests
     [Fact]
     public void Accessories_that_fail_are_logged_and_the_skin_still_applies()
     {
-        var model = Game.Copy(withBody: true);
+        var model = World.Copy(withBody: true);
         Geo(model).bones = new Transform[5];
         var log = new StringWriter();
         var console = System.Console.Out;

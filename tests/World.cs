@@ -16,10 +16,13 @@ public static class World
     public static ModelSkinController Prefab => Game.Model(Game.Body).GetComponent<ModelSkinController>();
     public static SkinDef Hoshino => Prefab.skins[1];
 
+    // Another copy of Enforcer2Body's model, once the plug-in has started.
+    public static GameObject Copy(bool withBody) => Game.Copy(withBody);
+
     // A copy of Enforcer2Body's model wearing the skin: a body's in a run (in combat, so no idle line), or the lobby's display model.
     public static GameObject Wear(bool withBody = true)
     {
-        var model = Game.Copy(withBody);
+        var model = Copy(withBody);
         if (withBody) BodyOf(model).outOfCombat = false;
         model.GetComponent<ModelSkinController>().ApplySkin(1);
         return model;
