@@ -202,7 +202,7 @@ namespace MwSkinAdditions
         private static float Weight(Playing playing)
         {
             var animation = playing.animation;
-            if (Time.time >= playing.outStart) return animation.fadeOut > 0f ? Math.Max(0f, playing.fadeFrom * (1f - (Time.time - playing.outStart) / animation.fadeOut)) : 0f;
+            if (Time.time >= playing.outStart) return Time.time < playing.outStart + animation.fadeOut ? Math.Max(0f, playing.fadeFrom * (1f - (Time.time - playing.outStart) / animation.fadeOut)) : 0f;
             return animation.fadeIn > 0f ? Math.Min(100f, 100f * (Time.time - playing.start) / animation.fadeIn) : 100f;
         }
 
